@@ -1,0 +1,12 @@
+namespace ThemeLibrary;
+
+/// <summary>
+/// Severity of a notification.
+/// </summary>
+public enum NotificationKind
+{
+    Info,
+    Success,
+    Warning,
+    Error
+}
