@@ -1,5 +1,3 @@
-using ThemeLibrary;
-
 namespace SoulFormula.Core;
 
 /// <summary>
