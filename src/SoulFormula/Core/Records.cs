@@ -10,7 +10,7 @@ namespace SoulFormula.Core
     // Сохранённая запись даты рождения.
     public sealed class Record
     {
-        public string Name;
+        public string Name { get; set; }
         public DateTime Local;
         public PersonType Type;
         public Gender Gender;
