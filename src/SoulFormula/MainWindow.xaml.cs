@@ -70,6 +70,7 @@ namespace SoulFormula
             // no longer apply to it.
             TextCard.Margin = new Thickness(0);
             ExpandButton.Visibility = Visibility.Collapsed;
+            TextRow.Height = new GridLength(0);
             textWindow = new TextWindow();
             textWindow.Body.Content = TextCard;
             Loaded += (s, e) => ShowTextWindow(true);
