@@ -83,9 +83,18 @@ namespace SoulFormula
             detailsTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
             detailsTimer.Tick += (s, e) => { detailsTimer.Stop(); ComputeDetails(); };
             TitleBarContent = ThemePicker.Create();
-            // A palette change rebuilds the charts and tables so that brushes fetched at build
-            // time pick up the new colours.
-            Palette.Changed += (s, e) => { Recompute(); };
+            // A palette change rebuilds the charts, the tables, the best-day rows and the record
+            // chips so that brushes fetched at build time pick up the new colours.
+            Palette.Changed += (s, e) =>
+            {
+                Recompute();
+                if (lastDays != null)
+                {
+                    SuccessList.Children.Clear();
+                    foreach (var d in lastDays) SuccessList.Children.Add(DayRow(d));
+                }
+                RefreshCompatChoices();
+            };
 
             records = Records.Load();
             InitTabs();
@@ -646,6 +655,8 @@ namespace SoulFormula
             DateTime start = fromDate.Date + fromTime.TimeOfDay;
             SuccessStatus.Text = "ищу…";
             SuccessList.Children.Clear();
+            // The rows on screen are always lastDays': a theme change mid-search rebuilds none.
+            lastDays = null;
             System.Threading.Tasks.Task.Run(() => Success.Scan(start, days, clk.ToUtc, natal, wanted))
                 .ContinueWith(t =>
                 {
