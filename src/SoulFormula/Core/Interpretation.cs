@@ -763,7 +763,7 @@ namespace SoulFormula.Core
                 if (retro)
                     w.Text(Json.Text(Data, "fictive", key, "retro"));
             }
-            if (f[Body.Lilith].Ruler == f[Body.Selena].Ruler)
+            if (f[Body.Lilith].Available && f[Body.Selena].Available && f[Body.Lilith].Ruler == f[Body.Selena].Ruler)
                 w.Text("Чёрная и Белая Луна подходят к одной планете — " + Glyph(f[Body.Lilith].Ruler) + " " + Name(f[Body.Lilith].Ruler) + ". " +
                        Json.Text(Data, "fictive", "Selena", "notes"));
         }
