@@ -125,8 +125,11 @@ namespace SoulFormula.UI
                 Save(item.Id);
             };
 
-            // Тему сменили — активную нужно показать выделенной.
-            ThemeLibrary.ThemeManager.ThemeChanged += (s, e) => select();
+            // Тему сменили — активную нужно показать выделенной. The static event holds the box only
+            // while it is on screen; on return it catches up with a theme chosen meanwhile.
+            EventHandler changed = (s, e) => select();
+            box.Loaded += (s, e) => { select(); ThemeLibrary.ThemeManager.ThemeChanged += changed; };
+            box.Unloaded += (s, e) => ThemeLibrary.ThemeManager.ThemeChanged -= changed;
             return box;
         }
 
