@@ -261,7 +261,8 @@ namespace SoulFormula
             // OffsetBox exists.
             if (OffsetBox == null) return;
             OffsetBox.IsEnabled = ZoneFixed.IsChecked == true;
-            if (IsLoaded) Apply();
+            // Code that writes a whole moment into the fields sets suppress and applies it once.
+            if (!suppress && IsLoaded) Apply();
         }
 
         private void Now_Click(object sender, RoutedEventArgs e)
