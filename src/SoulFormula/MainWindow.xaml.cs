@@ -39,6 +39,8 @@ namespace SoulFormula
         private List<InterpretationBlock> lastSuccess;
         private bool transitInitialized;
         private List<DayScore> lastDays;
+        /// <summary>Bumped by each best-day search, so only the latest one fills the list.</summary>
+        private int successSearch;
         private List<SimilarMatch> lastSimilar;
         private DateTime? successPicked;
         /// <summary>
@@ -658,9 +660,11 @@ namespace SoulFormula
             SuccessList.Children.Clear();
             // The rows on screen are always lastDays': a theme change mid-search rebuilds none.
             lastDays = null;
+            int token = ++successSearch;
             System.Threading.Tasks.Task.Run(() => Success.Scan(start, days, clk.ToUtc, natal, wanted))
                 .ContinueWith(t =>
                 {
+                    if (token != successSearch) return;
                     SuccessStatus.Text = "";
                     if (t.IsFaulted) { ShowError(SuccessList, t.Exception); return; }
                     // Only the first 40 results are shown and exported; the status shows how many
