@@ -1,10 +1,11 @@
-using SoulFormula.Astro;
+namespace SoulFormula.Core;
 
-namespace SoulFormula.Core
-{    public sealed class Person
-    {
-        public string Name;
-        public Formula Formula;
-        public Gender Gender;
-    }
-}
+/// <summary>
+/// Sex at birth.
+/// </summary>
+public enum Gender { Unknown, Male, Female }
+
+/// <summary>
+/// Unknown is 0, so it is the default for unset values.
+/// </summary>
+public enum PersonType { Unknown, Solar, Lunar }
