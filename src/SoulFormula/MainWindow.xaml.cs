@@ -311,9 +311,9 @@ namespace SoulFormula
             if (!ReadInputs()) return;
             // The period is computed for the UTC of the moment shown; its Start and End are Julian
             // days.
-            Period f = Formula.Compute(clock.ToUtc(local)).FormulaTime();
+            Period period = Formula.Compute(clock.ToUtc(local)).FormulaTime();
             // One second is 1/86400 of a Julian day.
-            double t = forward ? f.End + 1.0 / 86400 : f.Start - 1.0 / 86400;
+            double t = forward ? period.End + 1.0 / 86400 : period.Start - 1.0 / 86400;
             // A degenerate period returned by FormulaTime leaves the moment unchanged.
             if (double.IsNaN(t) || double.IsInfinity(t) || Math.Abs(t) > 1e8) return;
             // Только секунды: уезжать в устоявшуюся миллисекунду нельзя — после неё
@@ -321,7 +321,7 @@ namespace SoulFormula
             local = Truncate(clock.FromUtc(AstroMath.DateFromJulianDay(t)));
             // Truncating can land just before End; in that case the moment is pushed one second
             // on, so it falls inside the next period.
-            if (forward && clock.ToUtc(local) < AstroMath.DateFromJulianDay(f.End)) local = local.AddSeconds(1);
+            if (forward && clock.ToUtc(local) < AstroMath.DateFromJulianDay(period.End)) local = local.AddSeconds(1);
             Moved();
         }
 
@@ -624,7 +624,7 @@ namespace SoulFormula
             var wanted = WantedPlanets();
             Formula natal = current;
             DateTime shown = local;
-            Formula reference2 = SuccessNatal.IsChecked == true ? current : null;
+            Formula reference = SuccessNatal.IsChecked == true ? current : null;
             // While a searched day is picked, that day becomes the main chart, and the window
             // formula is used only as a reference when the checkbox is set; otherwise there is no
             // reference.
@@ -633,9 +633,9 @@ namespace SoulFormula
                 shown = successPicked.Value;
                 natal = Formula.Compute(clock.ToUtc(shown));
             }
-            else reference2 = null;
+            else reference = null;
 
-            lastSuccess = Success.Build(natal, reference2, wanted, shown);
+            lastSuccess = Success.Build(natal, reference, wanted, shown);
             RenderBlocks(SuccessHost, lastSuccess, null);
         }
 

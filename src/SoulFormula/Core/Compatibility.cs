@@ -85,12 +85,12 @@ namespace SoulFormula.Core
             // centre imbalance; with exactly one, the larger count is the other person's.
             if (common.Count > 0 && (ca.Count == 1 && cb.Count >= 3 || cb.Count == 1 && ca.Count >= 3))
             {
-                // Despite its name, this picks the person with more centre planets; the line below
-                // credits them with the larger count and the other with one.
-                Person few = ca.Count > cb.Count ? x : y;
-                Person ed = few == x ? y : x;
+                // The person with more centre planets is credited with the larger count, the other
+                // with one.
+                Person many = ca.Count > cb.Count ? x : y;
+                Person few = many == x ? y : x;
                 w.Sub("Кому нужно больше");
-                w.Text("Планет в центре: " + few.Name + " — " + Math.Max(ca.Count, cb.Count) + ", " + ed.Name + " — 1.");
+                w.Text("Планет в центре: " + many.Name + " — " + Math.Max(ca.Count, cb.Count) + ", " + few.Name + " — 1.");
                 w.Text(T("press"));
             }
             // The one-centre side is chosen first; the other side's count is then the maximum of

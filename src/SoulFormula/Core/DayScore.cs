@@ -83,9 +83,9 @@ namespace SoulFormula.Core
                 try { day = fromLocal.AddDays(i); } catch (ArgumentOutOfRangeException) { break; }
 
                 // Each day keeps the time of day of fromLocal.
-                var es = Evaluate(Formula.Compute(toUtc(day)), natal, wanted);
-                es.Local = day;
-                result.Add(es);
+                var score = Evaluate(Formula.Compute(toUtc(day)), natal, wanted);
+                score.Local = day;
+                result.Add(score);
             }
             // Best score first; ties go to the earlier day.
             return result.OrderByDescending(x => x.Points).ThenBy(x => x.Local).ToList();

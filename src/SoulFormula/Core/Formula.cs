@@ -92,7 +92,7 @@ namespace SoulFormula.Core
             }
 
             // ----- orbits: ring decomposition of the dominance graph -----
-            var ruledByMoon = new bool[10];
+            var onRing = new bool[10];
             foreach (var p in Planets)
             {
                 var x = p;   // a chain leading back to p and returning is a ring
@@ -101,7 +101,7 @@ namespace SoulFormula.Core
                 for (int hop = 0; hop < Planets.Length; hop++)
                 {
                     x = this[x].Ruler;
-                    if (x == p) { ruledByMoon[(int)p] = true; break; }
+                    if (x == p) { onRing[(int)p] = true; break; }
                 }
             }
             // Orbit n = dominance steps after leaving the central ring.
@@ -111,13 +111,13 @@ namespace SoulFormula.Core
                 var cur = p;
                 // This walk ends only if every chain reaches a ring; since each ruler is a planet
                 // and the chain has ten nodes, it always falls into a cycle.
-                while (!ruledByMoon[(int)cur]) { cur = this[cur].Ruler; steps++; }
+                while (!onRing[(int)cur]) { cur = this[cur].Ruler; steps++; }
                 this[p].Orbit = steps;
             }
             // Each ring is recorded once, starting from its first planet.
             foreach (var b in Planets)
             {
-                if (!ruledByMoon[(int)b]) continue;
+                if (!onRing[(int)b]) continue;
                 // A ring holds several planets, so skip any planet already recorded through an
                 // earlier member of the same ring.
                 if (Rings.Any(r => r.Contains(b))) continue;

@@ -183,13 +183,13 @@ namespace SoulFormula.Core
                 w.Text(Extra("signs", key, "text"));
                 w.Text(Extra("sign_extra", key));
                 string body = Extra("signs", key, "body");
-                string chakra1 = Extra("signs", key, "chakra");
+                string chakra = Extra("signs", key, "chakra");
                 string stones = Extra("signs", key, "stones");
-                string elements1 = Extra("signs", key, "elements");
+                string elements = Extra("signs", key, "elements");
                 if (body != null) w.Text("В теле: " + body + ".");
-                if (chakra1 != null) w.Text("Чакра: " + chakra1 + ".");
+                if (chakra != null) w.Text("Чакра: " + chakra + ".");
                 if (stones != null) w.Text("Камни: " + stones + ".");
-                if (elements1 != null) w.Text("Химические элементы знака: " + elements1 + ".");
+                if (elements != null) w.Text("Химические элементы знака: " + elements + ".");
             }
             // Ties on degree keep the Formula.Planets order, because OrderBy is stable.
             var first = Formula.Planets.Where(p => f[p].Sign == 0).OrderBy(p => f[p].DegreeInSign).ToList();

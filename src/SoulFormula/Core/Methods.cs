@@ -2,7 +2,8 @@ using System.Linq;
 using SoulFormula.Astro;
 
 namespace SoulFormula.Core
-{    public static class Methods
+{
+    public static class Methods
     {
         static System.Collections.Generic.Dictionary<string, object> data;
 

@@ -1,7 +1,8 @@
 using SoulFormula.Astro;
 
 namespace SoulFormula.Core
-{    public sealed class Person
+{
+    public sealed class Person
     {
         public string Name;
         public Formula Formula;
