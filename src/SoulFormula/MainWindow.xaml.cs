@@ -193,10 +193,10 @@ namespace SoulFormula
             // Latitude and longitude that fail to parse or fall out of range are silently ignored,
             // and the previous ephemeris values stay in force rather than blocking the
             // calculation.
-            if (double.TryParse(LatBox.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, Inv, out lat) && Math.Abs(lat) < 89.9)
+            if (double.TryParse(LatBox.Text.Replace(',', '.'), NumberStyles.Float, Inv, out lat) && Math.Abs(lat) < 89.9)
                 Ephemeris.Latitude = lat;
             double lon;
-            if (double.TryParse(LonBox.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, Inv, out lon) && Math.Abs(lon) <= 180)
+            if (double.TryParse(LonBox.Text.Replace(',', '.'), NumberStyles.Float, Inv, out lon) && Math.Abs(lon) <= 180)
                 Ephemeris.Longitude = lon;
 
             local = d.Date + t.TimeOfDay;
@@ -802,7 +802,7 @@ namespace SoulFormula
                     Content = Names.BodyGlyph[(int)b] + " " + Names.Body[(int)b],
                     Tag = b,
                     FontFamily = new FontFamily("Segoe UI, Segoe UI Symbol"),
-                    ToolTip = Methods.Planet(b, new[] { "success", "tasks" }),
+                    ToolTip = Methods.Planet(b, "success", "tasks"),
                 };
                 box.Checked += (s, e) => { RefreshActiveTab(true); };
                 box.Unchecked += (s, e) => { RefreshActiveTab(true); };
@@ -957,7 +957,7 @@ namespace SoulFormula
             };
             // The dialog is owned by whichever window is visible, so it opens in front of the text
             // window.
-            if (dialog.ShowDialog(textWindow.IsVisible ? (Window)textWindow : this) != true) return;
+            if (dialog.ShowDialog(textWindow.IsVisible ? textWindow : this) != true) return;
             System.IO.File.WriteAllText(dialog.FileName, content, System.Text.Encoding.UTF8);
         }
 

@@ -695,7 +695,7 @@ namespace SoulFormula.Core
                 }
                 // OrbitPlanet is indexed from orbit 1. Orbits past its length have no master, and
                 // the master checks below are skipped.
-                Body? master = n <= Names.OrbitPlanet.Length ? (Body?)Names.OrbitPlanet[n - 1] : null;
+                Body? master = n <= Names.OrbitPlanet.Length ? Names.OrbitPlanet[n - 1] : null;
                 foreach (var b in outer.Where(p => f[p].Orbit == n).OrderBy(p => (int)p))
                 {
                     var st = f[b];
