@@ -136,10 +136,10 @@ namespace SoulFormula.Core
             var moonB = b[Body.Moon].Orbit == 0;
             if (moonA || moonB)
             {
-                var keys = new List<Person>();
-                if (moonA) keys.Add(x);
-                if (moonB) keys.Add(y);
-                w.Sub("☽ Луна в центре — " + string.Join(" и ", keys.Select(m => m.Name)), Body.Moon);
+                var withMoon = new List<Person>();
+                if (moonA) withMoon.Add(x);
+                if (moonB) withMoon.Add(y);
+                w.Sub("☽ Луна в центре — " + string.Join(" и ", withMoon.Select(m => m.Name)), Body.Moon);
                 w.Text(T("moon_sensitive"));
             }
 
